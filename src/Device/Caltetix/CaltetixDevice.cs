@@ -153,7 +153,8 @@ namespace Device.Caltetix
                 }
             });
             // The external owner contact uses the configured external number (ddi). The owner
-            // flags in ReportCallEvent compare against this contact, not against the extension.
+            // flags in ReportCallEvent compare against the internal contact, whose extension
+            // fills the owner's side of a call.
             OwnerContactExt = CreateContact(new ContactInfo(ddi, displayName, null));
             return Tuple.Create(true, new Session(client, authProvider, hub, cred));
         });
@@ -298,12 +299,12 @@ namespace Device.Caltetix
             public override async Task<PeerProfile> FetchMyProfile() => await FetchPeerProfile(null);
 
             /// <summary>
-            /// Every profile, including the user's own, gets the same fixed name. The peer argument
-            /// is not used.
+            /// A peer's profile takes the name of the peer's contact; the user's own (a null peer)
+            /// takes the owner contact's name.
             /// </summary>
             public override async Task<PeerProfile> FetchPeerProfile(Peer peer) => await Device._device.ReaderLockForResult((device) => Task.FromResult(new PeerProfile()
             {
-                Fullname = StringTable.GetString27()
+                Fullname = (peer?.Contact ?? Device.OwnerContactInt).Name
             }), true);
 
             protected override Task<MonitorResult> InnerMonitorPeer(Peer peer)
@@ -356,11 +357,11 @@ namespace Device.Caltetix
                 Console.WriteLine(StringTable.GetString13() + evt.CallId + StringTable.GetString14() + evt.EventType + StringTable.GetString14() + evt.CallType + StringTable.GetString14() + evt.CallDirection + StringTable.GetString14() + evt.Caller?.PhoneNumber);
                 string endpointReplace = null;
 
-                // isIncoming is true when the direction differs from the table string that marks
-                // an Offered call in ProcessEvent. Both checks must use the same string. The
+                // isIncoming is true when the direction is the table string that marks an Offered
+                // call in ProcessEvent. Both checks must use the same string. The
                 // remote party in evt.Caller becomes the caller on one side and the called party
                 // on the other, and the owner's extension fills the opposite side.
-                var isIncoming = evt.CallDirection != StringTable.GetString07();
+                var isIncoming = evt.CallDirection == StringTable.GetString07();
                 var callerTel = isIncoming ? evt.Caller?.PhoneNumber : Device.OwnerContactInt.Tel;
                 var callerName = isIncoming ? evt.Caller?.DisplayName : StringTable.GetString12();
                 var calledTel = !isIncoming ? evt.Caller?.PhoneNumber : Device.OwnerContactInt.Tel;
@@ -388,7 +389,7 @@ namespace Device.Caltetix
                         Caller = caller,
                         Called = called,
                         EndpointReplace = endpointReplace
-                        , IsCallerOwner = callerTel == Device.OwnerContactExt.Tel, IsCalledOwner = calledTel == Device.OwnerContactExt.Tel
+                        , IsCallerOwner = callerTel == Device.OwnerContactInt.Tel, IsCalledOwner = calledTel == Device.OwnerContactInt.Tel
                     };
                     CallHub.UpdateCall(update);
                 }

@@ -105,5 +105,116 @@ namespace Device.Caltetix.Tests
             Assert.NotEqual("session=stale", Cookies());
             Assert.True(OAuthProvider.Default.IsValid(await provider.GetToken(null)));
         }
+
+        [Fact]
+        public async Task DeviceConnectsRenewsASubscriptionNearItsEndAndUnloads()
+        {
+            ConnectService.SubscriptionLifetime = TimeSpan.FromMinutes(4);
+            var (device, _) = await Connect();
+            Assert.True(device.IsReady);
+            Assert.Equal(ConnectService.User.Pbx.Extension, device.OwnerContactInt.Tel);
+            var subscription = ConnectService.Subscriptions.Values.Single();
+            var expiry = subscription.Expiry;
+
+            ConnectService.SubscriptionLifetime = TimeSpan.FromHours(1);
+            await device.KeepAlive();
+            Assert.True(subscription.Expiry > expiry.AddMinutes(30));
+            expiry = subscription.Expiry;
+            ConnectService.SubscriptionLifetime = TimeSpan.FromHours(2);
+            await device.KeepAlive();
+            Assert.Equal(expiry, subscription.Expiry);
+
+            await device.Unload();
+            Assert.False(device.IsReady);
+        }
+
+        [Fact]
+        public async Task AnotherUserGetsNoSession()
+        {
+            var (device, _) = await Connect("someone-else");
+
+            Assert.False(device.IsReady);
+            await Assert.ThrowsAsync<InvalidOperationException>(() => ((PeerFeature<CaltetixDevice>)device.GetFeature(FeatureType.Ssp)).FetchPeers());
+        }
+
+        [Fact]
+        public async Task PublishedEventsBecomeCallsInTheHub()
+        {
+            var (device, _) = await Connect();
+            var hub = Telephony(device).CallHub;
+            var owner = ConnectService.User.Pbx.Extension;
+
+            Publish(StringTable.GetString00(), "in", StringTable.GetString07());
+            Publish(StringTable.GetString00(), "out", "other");
+            var incoming = hub.Calls.Single(c => c.HostId == "in");
+            var outgoing = hub.Calls.Single(c => c.HostId == "out");
+            Assert.Equal((CallState.Offered, CallDirection.Incoming, "0301234", owner, false, true),
+                (incoming.CallState, incoming.Direction, incoming.Caller.Tel, incoming.Called.Tel, incoming.IsCallerOwner, incoming.IsCalledOwner));
+            Assert.Equal((CallState.Originated, CallDirection.Outgoing, owner, "0301234", true, false),
+                (outgoing.CallState, outgoing.Direction, outgoing.Caller.Tel, outgoing.Called.Tel, outgoing.IsCallerOwner, outgoing.IsCalledOwner));
+
+            Publish(StringTable.GetString02(), "in", StringTable.GetString07());
+            Assert.Equal(CallState.Completed, incoming.CallState);
+            Publish(StringTable.GetString03(), "in", StringTable.GetString07());
+            Assert.Equal(CallState.Busy, incoming.CallState);
+            Publish("no-such-type", "in", StringTable.GetString07());
+            Assert.Equal(CallState.Busy, incoming.CallState);
+            Publish(StringTable.GetString05(), "in", StringTable.GetString07());
+            Assert.Equal(new[] { "out" }, hub.Calls.Select(c => c.HostId));
+        }
+
+        [Fact]
+        public async Task CallsAreMadeHungUpTransferredAndMergedAtTheService()
+        {
+            var (device, profile) = await Connect();
+            var telephony = Telephony(device);
+            var endpoint = profile.DialingEndpoints[1];
+
+            var call = await telephony.MakeCallAsync(new PreparedNumber("200"), endpoint);
+            Assert.Equal((endpoint.Id, "200"), (ConnectService.Calls[call.HostId].EndpointId, ConnectService.Calls[call.HostId].Number));
+            Assert.Equal((CallState.Originating, true, "200"), (call.CallState, call.IsCallerOwner, call.Called.Tel));
+            Assert.Same(call, telephony.CallHub.Calls.Single());
+
+            await telephony.Hangup(call);
+            Assert.False(ConnectService.Calls.ContainsKey(call.HostId));
+            var held = await telephony.MakeCallAsync(new PreparedNumber("300"), endpoint);
+            var active = await telephony.MakeCallAsync(new PreparedNumber("301"), endpoint);
+            await telephony.TransferBlind(active, new PreparedNumber("400"), endpoint);
+            Assert.Equal("400", ConnectService.Calls[active.HostId].TransferredTo);
+            await telephony.TransferComplete(held, active);
+            Assert.Equal(active.HostId, ConnectService.Calls[held.HostId].MergedWith);
+            await Assert.ThrowsAsync<ArgumentException>(() => telephony.Hangup(call));
+        }
+
+        [Fact]
+        public async Task CallOffersNoClearedActionAndRejectOnlyWhileRinging()
+        {
+            var hub = Telephony((await Connect()).Device).CallHub;
+            var cleared = CallAction.Redirect | CallAction.Hold | CallAction.Resume | CallAction.Transfer | CallAction.ConsultationCall
+                | CallAction.Park | CallAction.Conference | CallAction.Record;
+            var state = new CaltetixCall.StateObject();
+
+            var call = (CaltetixCall)hub.UpdateCall(new CallUpdateInfo("c", CallState.Ringing) { Data = state });
+            Assert.Equal(CallAction.Answer | CallAction.Reject, call.Actions);
+            foreach (var callState in new[] { CallState.Offered, CallState.Completed, CallState.Busy })
+            {
+                hub.UpdateCall(new CallUpdateInfo("c", callState));
+                Assert.Equal(CallAction.None, call.Actions & (cleared | CallAction.Reject));
+            }
+            Assert.Same(state, call.CurrentState);
+        }
+
+        [Fact]
+        public async Task PeersAreTheContactsWithAnExtensionAndProfilesShowTheirPerson()
+        {
+            var peers = (PeerFeature<CaltetixDevice>)(await Connect()).Device.GetFeature(FeatureType.Ssp);
+
+            var found = await peers.FetchPeers();
+            var withExtension = ConnectService.Contacts.Where(c => c.Pbx.Extension != null).ToArray();
+            Assert.True(withExtension.Length < ConnectService.Contacts.Length);
+            Assert.Equal(withExtension.Select(c => (c.Id, c.Pbx.Extension, c.DisplayName, c.Messaging.Jid)), found.Select(p => (p.Id, p.Contact.Tel, p.Contact.Name, p.ImAddress)));
+            Assert.Equal(found[1].Contact.Name, (await peers.FetchPeerProfile(found[1])).Fullname);
+            Assert.Equal(ConnectService.User.DisplayName, (await peers.FetchMyProfile()).Fullname);
+        }
     }
 }

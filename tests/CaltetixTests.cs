@@ -126,6 +126,7 @@ namespace Device.Caltetix.Tests
 
             await device.Unload();
             Assert.False(device.IsReady);
+            Assert.Empty(ConnectService.Subscriptions);
         }
 
         [Fact]
@@ -134,6 +135,7 @@ namespace Device.Caltetix.Tests
             var (device, _) = await Connect("someone-else");
 
             Assert.False(device.IsReady);
+            Assert.Empty(ConnectService.Subscriptions);
             await Assert.ThrowsAsync<InvalidOperationException>(() => ((PeerFeature<CaltetixDevice>)device.GetFeature(FeatureType.Ssp)).FetchPeers());
         }
 

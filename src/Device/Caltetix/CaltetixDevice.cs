@@ -134,10 +134,27 @@ namespace Device.Caltetix
             // start arriving before the owner contacts below are set.
             var hub = await client.VoiceClient.CallsClient.CreateSubscription(ProcessEvent);
 
-            var claimsData = await client.AddressBookClient.GetUserDetails(Fields.ImAddress);
-            // The signed-in account must match the configured user. A mismatch throws, and the
-            // session built so far is never stored.
-            if (claimsData.Id != cred.UserId) throw new UserFriendlyException(StringTable.GetString28());
+            ConnectSDK.AddressBook.Models.V3.Contact claimsData;
+            try
+            {
+                claimsData = await client.AddressBookClient.GetUserDetails(Fields.ImAddress);
+                // The signed-in account must match the configured user. A mismatch throws, and the
+                // session built so far is never stored.
+                if (claimsData.Id != cred.UserId) throw new UserFriendlyException(StringTable.GetString28());
+            }
+            catch
+            {
+                // The subscription of a session that is never stored is deleted again. A removal
+                // error is swallowed, so that the first error is the one thrown.
+                try
+                {
+                    await client.VoiceClient.CallsClient.DeleteSubscription(hub.Id);
+                }
+                catch
+                {
+                }
+                throw;
+            }
             var extension = claimsData.Pbx.Extension;
             var displayName = claimsData.DisplayName;
             var ddi = cred.ExternalTel;
@@ -202,8 +219,10 @@ namespace Device.Caltetix
         protected override Task InnerUnload(bool reset) => UnloadAsync();
 
         /// <summary>
-        /// Setting the guarded session to null drops it. ReadyState(false) runs in finally, so the
-        /// device is always marked not ready, even when clearing the session throws.
+        /// The session's subscription is deleted, and setting the guarded session to null drops it.
+        /// As on sign-in, a removal error is swallowed, so that it cannot keep the session.
+        /// ReadyState(false) runs in finally, so the device is always marked not ready, even when
+        /// clearing the session throws.
         /// </summary>
         private async Task UnloadAsync(HookState value = HookState.OnHook)
         {
@@ -211,6 +230,13 @@ namespace Device.Caltetix
             {
                 await _device.UpdateObject(async device =>
                 {
+                    try
+                    {
+                        await (device?.RemoveSubscription() ?? Task.CompletedTask);
+                    }
+                    catch
+                    {
+                    }
                     return null;
                 });
             }

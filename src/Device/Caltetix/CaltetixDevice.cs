@@ -27,7 +27,7 @@ namespace Device.Caltetix
         private readonly CaltetixTelephony _telephonyFeature;
         private readonly CaltetixPeers _sspFeature;
         private readonly CaltetixCallHistory _callHistory;
-        private readonly AsyncLocked<Session> _device = new AsyncLocked<Session>();
+        private readonly AsyncLocked<Session> _session = new AsyncLocked<Session>();
 
         public CaltetixDevice() : base(DeviceType.CaltetixDevice)
         {
@@ -65,9 +65,9 @@ namespace Device.Caltetix
                 }
                 else
                 {
-                    await _device.ReaderLock(async device =>
+                    await _session.ReaderLock(async session =>
                     {
-                        await device.Client.AddressBookClient.GetUserDetails(Fields.ImAddress);
+                        await session.Client.AddressBookClient.GetUserDetails(Fields.ImAddress);
                     },true);
                 }
             }
@@ -82,21 +82,21 @@ namespace Device.Caltetix
             }
         }
 
-        private Task<bool> AuthenticatedAsync(LoginInfo cred) => _device.UpdateObjectForResult(async device =>
+        private Task<bool> AuthenticatedAsync(LoginInfo cred) => _session.UpdateObjectForResult(async session =>
         {
             SimpleAuthorizationTokenProvider authProvider = null;
-            if (device != null)
+            if (session != null)
             {
-                authProvider = device.TokenProvider;
+                authProvider = session.TokenProvider;
                 var tokenRefreshed = await authProvider.CheckToken();
                 // Renew only when CheckToken reported no token refresh and the hub expires within
                 // 5 minutes (300 seconds). A hub expiring 4 minutes from now is renewed; one
                 // expiring in 10 minutes is left alone.
-                if (!tokenRefreshed && (device.Expiry - DateTime.UtcNow).TotalSeconds < 5.0 * 60)
+                if (!tokenRefreshed && (session.Expiry - DateTime.UtcNow).TotalSeconds < 5.0 * 60)
                 {
                     try
                     {
-                        await device.RenewSubscription();
+                        await session.RenewSubscription();
                     }
                     catch
                     {
@@ -111,7 +111,7 @@ namespace Device.Caltetix
                 // book instead of calling ReadyState again.
                 if (!tokenRefreshed)
                 {
-                    return Tuple.Create(false, device);
+                    return Tuple.Create(false, session);
                 }
             }
             try
@@ -119,7 +119,7 @@ namespace Device.Caltetix
                 // The old subscription is removed before a new one is created. Removal errors are
                 // swallowed so that a subscription that is already gone on the server cannot block
                 // the sign-in again.
-                await (device?.RemoveSubscription() ?? Task.CompletedTask);
+                await (session?.RemoveSubscription() ?? Task.CompletedTask);
             }
             catch
             {
@@ -228,11 +228,11 @@ namespace Device.Caltetix
         {
             try
             {
-                await _device.UpdateObject(async device =>
+                await _session.UpdateObject(async session =>
                 {
                     try
                     {
-                        await (device?.RemoveSubscription() ?? Task.CompletedTask);
+                        await (session?.RemoveSubscription() ?? Task.CompletedTask);
                     }
                     catch
                     {
@@ -328,7 +328,7 @@ namespace Device.Caltetix
             /// A peer's profile takes the name of the peer's contact; the user's own (a null peer)
             /// takes the owner contact's name.
             /// </summary>
-            public override async Task<PeerProfile> FetchPeerProfile(Peer peer) => await Device._device.ReaderLockForResult((device) => Task.FromResult(new PeerProfile()
+            public override async Task<PeerProfile> FetchPeerProfile(Peer peer) => await Device._session.ReaderLockForResult((session) => Task.FromResult(new PeerProfile()
             {
                 Fullname = (peer?.Contact ?? Device.OwnerContactInt).Name
             }), true);
@@ -343,7 +343,7 @@ namespace Device.Caltetix
                 throw new NotSupportedException();
             }
 
-            public override Task<Peer[]> FetchPeers() => Device._device.ReaderLockForResult(async device => AddressBookPeer((await device.Client.AddressBookClient.GetContacts(Fields.ImAddress)).Results), true);
+            public override Task<Peer[]> FetchPeers() => Device._session.ReaderLockForResult(async session => AddressBookPeer((await session.Client.AddressBookClient.GetContacts(Fields.ImAddress)).Results), true);
 
             private Peer[] AddressBookPeer(IEnumerable<ConnectSDK.AddressBook.Models.V3.Contact> contacts)
             {
@@ -426,10 +426,10 @@ namespace Device.Caltetix
                 return new CaltetixCall(this, info);
             }
 
-            protected override Task<Call> InnerMakeCallAsync(PreparedNumber destination, DialingEndpoint dialingEndpoint, String origin = null) => Device._device.ReaderLockForResult(async device =>
+            protected override Task<Call> InnerMakeCallAsync(PreparedNumber destination, DialingEndpoint dialingEndpoint, String origin = null) => Device._session.ReaderLockForResult(async session =>
             {
                 var str = destination.DialString;
-                var client = device.Client.VoiceClient;
+                var client = session.Client.VoiceClient;
                 var body = new MakeCallBody(dialingEndpoint.Id, str, StringTable.GetString29(), null, null);
                 var res = await client.CallsClient.MakeCall(body);
                 // The call is registered as Originating right away with the returned id. Later
@@ -458,9 +458,9 @@ namespace Device.Caltetix
 
             public override Task Hangup(Call call)
             {
-                return Device._device.ReaderLockForResult(async device =>
+                return Device._session.ReaderLockForResult(async session =>
                 {
-                    await device.Client.VoiceClient.CallsClient.TerminateCall(call.HostId,null);
+                    await session.Client.VoiceClient.CallsClient.TerminateCall(call.HostId,null);
                     return Task.CompletedTask;
                 }, true);
             }
@@ -485,10 +485,10 @@ namespace Device.Caltetix
 
             public override Task TransferBlind(Call call, PreparedNumber destination, DialingEndpoint dialingEndpoint)
             {
-                return Device._device.ReaderLockForResult<Call>(async device =>
+                return Device._session.ReaderLockForResult<Call>(async session =>
                 {
                     var str = destination.DialString;
-                    var client = device.Client.VoiceClient;
+                    var client = session.Client.VoiceClient;
                     var body = new TransferCallBody(str, null);
                     await client.CallsClient.TransferCall(call.HostId, body);
                     return null;
@@ -497,9 +497,9 @@ namespace Device.Caltetix
 
             public override Task TransferComplete(Call heldcall, Call call)
             {
-                return Device._device.ReaderLock(async device =>
+                return Device._session.ReaderLock(async session =>
                 {
-                    var client = device.Client.VoiceClient;
+                    var client = session.Client.VoiceClient;
                     var body = new MergeCallBody(call.HostId, null);
                     // The merge is issued on the held call, with the active call's id in the body.
                     await client.CallsClient.MergeCall(heldcall.HostId, body);

@@ -134,13 +134,13 @@ namespace Device.Caltetix
             // start arriving before the owner contacts below are set.
             var hub = await client.VoiceClient.CallsClient.CreateSubscription(ProcessEvent);
 
-            ConnectSDK.AddressBook.Models.V3.Contact claimsData;
+            ConnectSDK.AddressBook.Models.V3.Contact userDetails;
             try
             {
-                claimsData = await client.AddressBookClient.GetUserDetails(Fields.ImAddress);
+                userDetails = await client.AddressBookClient.GetUserDetails(Fields.ImAddress);
                 // The signed-in account must match the configured user. A mismatch throws, and the
                 // session built so far is never stored.
-                if (claimsData.Id != cred.UserId) throw new UserFriendlyException(StringTable.GetString28());
+                if (userDetails.Id != cred.UserId) throw new UserFriendlyException(StringTable.GetString28());
             }
             catch
             {
@@ -155,17 +155,17 @@ namespace Device.Caltetix
                 }
                 throw;
             }
-            var extension = claimsData.Pbx.Extension;
-            var displayName = claimsData.DisplayName;
+            var extension = userDetails.Pbx.Extension;
+            var displayName = userDetails.DisplayName;
             var ddi = cred.ExternalTel;
 
             OwnerContactInt = CreateContact(new ContactInfo(extension, displayName, null)
             {
                 InternalInfo = new ContactInfo.InternalContactInfo()
                 {
-                    Email = claimsData.Email,
-                    Department = claimsData.Department,
-                    ImAddress = claimsData.Messaging.Jid,
+                    Email = userDetails.Email,
+                    Department = userDetails.Department,
+                    ImAddress = userDetails.Messaging.Jid,
                     Ddi = ddi
                 }
             });
@@ -224,7 +224,7 @@ namespace Device.Caltetix
         /// ReadyState(false) runs in finally, so the device is always marked not ready, even when
         /// clearing the session throws.
         /// </summary>
-        private async Task UnloadAsync(HookState value = HookState.OnHook)
+        private async Task UnloadAsync(HookState hookState = HookState.OnHook)
         {
             try
             {
@@ -242,7 +242,7 @@ namespace Device.Caltetix
             }
             finally
             {
-                ReadyState(false, value);
+                ReadyState(false, hookState);
             }
         }
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;
 using ConnectSDK;
 using ConnectSDK.Common.Exceptions;
@@ -75,10 +74,10 @@ namespace Device.Caltetix
             {
                 Console.WriteLine(StringTable.GetString15());
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 await UnloadAsync();
-                ExceptionDispatchInfo.Capture(e).Throw();
+                throw;
             }
         }
 
@@ -178,8 +177,7 @@ namespace Device.Caltetix
 
         public void ProcessEvent(CallEvent evt)
         {
-            var deviceName = this.DeviceType;
-            DataLogger.Log(deviceName.ToString(),DataDirection.Receive, evt.SerializeToJson(Newtonsoft.Json.Formatting.None));
+            DataLogger.Log(DeviceType.ToString(),DataDirection.Receive, evt.SerializeToJson(Newtonsoft.Json.Formatting.None));
 
             var eventType = evt.EventType;
             // Event types are matched against table strings. Anything that matches none of them is
@@ -381,7 +379,6 @@ namespace Device.Caltetix
             public void ReportCallEvent(CallState state, CallEvent evt)
             {
                 Console.WriteLine(StringTable.GetString13() + evt.CallId + StringTable.GetString14() + evt.EventType + StringTable.GetString14() + evt.CallType + StringTable.GetString14() + evt.CallDirection + StringTable.GetString14() + evt.Caller?.PhoneNumber);
-                string endpointReplace = null;
 
                 // isIncoming is true when the direction is the table string that marks an Offered
                 // call in ProcessEvent. Both checks must use the same string. The
@@ -414,7 +411,7 @@ namespace Device.Caltetix
                         Direction = isIncoming ? CallDirection.Incoming : CallDirection.Outgoing,
                         Caller = caller,
                         Called = called,
-                        EndpointReplace = endpointReplace
+                        EndpointReplace = null
                         , IsCallerOwner = callerTel == Device.OwnerContactInt.Tel, IsCalledOwner = calledTel == Device.OwnerContactInt.Tel
                     };
                     CallHub.UpdateCall(update);

@@ -50,7 +50,7 @@ namespace Device.Caltetix
         /// <summary>
         /// Provides the credentials.
         /// </summary>
-        /// <param name="creds">The cread.</param>
+        /// <param name="creds">The credentials.</param>
         /// <param name="providerId">The provider identifier.</param>
         /// <param name="auto">if set to <c>true</c> [automatic].</param>
         /// <returns></returns>
